@@ -8,15 +8,9 @@
  */
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Common.Configuration;
-using MediaBrowser.Controller.Subtitles;
 using MediaBrowser.Model.Plugins;
-using MediaBrowser.Model.News;
-using MediaBrowser.Model.Querying;
-using MediaBrowser.Model.Logging;
 using MediaBrowser.Model.Serialization;
-using MediaBrowser.Model.Dto;
 using MediaBrowser.Model.Drawing;
-using MediaBrowser.Model.Entities;
 using System.Net.Http.Headers;
 using System.Buffers.Binary;
 using System.Globalization;
