@@ -72,7 +72,7 @@ namespace MediaBrowser.Common.Plugins
         public abstract Guid Id { get; }
         public abstract string Name { get; }
         public virtual string Description => string.Empty;
-        public string ConfigurationFilePath => Path.Combine(applicationPaths.PluginConfigurationsPath, Name + ".xml");
+        private string ConfigurationFilePath => Path.Combine(applicationPaths.PluginConfigurationsPath, Name + ".xml");
 
         public T Configuration => configuration ??= File.Exists(ConfigurationFilePath)
             ? (T?)xmlSerializer.DeserializeFromFile(typeof(T), ConfigurationFilePath) ?? new T()
