@@ -11,15 +11,11 @@ using MediaBrowser.Common.Configuration;
 using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Serialization;
 using MediaBrowser.Model.Drawing;
-using System.Net.Http.Headers;
 using System.Buffers.Binary;
 using System.Globalization;
-using System.Net.Sockets;
 using System.Text;
-using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Text.Json;
 
 namespace Emby.Plugin.WelvaLix;
 
