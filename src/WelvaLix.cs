@@ -54,9 +54,9 @@ public sealed class LocalSubtitleGuard
         // and the ticket is rejected.
         return id + "~" + language + "~" + mac;
     }
-    public Ticket Resolve(string id)
+    public Ticket Resolve(string ticketId)
     {
-        string[] parts = id.Split('~');
+        string[] parts = ticketId.Split('~');
         // Only the 64 lowercase hex characters that Issue produces pass; uppercase hex fails.
         if (parts.Length != 3 || !Regex.IsMatch(parts[2], "^[0-9a-f]{64}$")) throw new ArgumentException("Invalid subtitle ticket.");
         lock (gate)
